@@ -1,0 +1,14 @@
+using System;
+using Microsoft.Extensions.Logging;
+
+namespace PELDEBEX.Utils.Common;
+
+public static class AppLogger
+{
+    private static readonly ILoggerFactory loggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
+
+    public static ILogger CreateLogger(Type type)
+    {
+        return loggerFactory.CreateLogger(type);
+    }
+}
