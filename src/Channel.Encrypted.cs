@@ -88,10 +88,10 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
 
         //проставляем IP потока, для получения его другими модулями
         CallContext.SetData("GloSbSecurity.RemoteIPAddress", ipAddr);
-        var remoteRequestMethod = (string)requestHeaders["GC_Protocol"];
+        var remoteRequestMethod = (string)requestHeaders["X-Genuine-EncryptedKey"];
         if (remoteRequestMethod == null)
         {
-            logger.LogError("Channel encryption: GC_Protocol header is absent in the request");
+            logger.LogError("Channel encryption: X-Genuine-EncryptedKey header is absent in the request");
             throw new System.ApplicationException("Encrypted channel protocol received invalid request"); // note - do not change the string: it should be event-cached
         }
         // Pushed before dispatch so this sink sits on the stack for both branches; the matching
@@ -109,7 +109,7 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     ServerProcessing GetKeyRequestProcessing(ITransportHeaders requestHeaders, out IMessage responseMsg, out ITransportHeaders responseHeaders, out Stream responseStream)
     {
         var clientIP = ((IPAddress)requestHeaders[CommonTransportKeys.IPAddress])?.ToString() ?? "<local>";
-        var exponents = (string)requestHeaders["GC_PublicExponents"];
+        var exponents = (string)requestHeaders["X-Genuine-ClientPublicKey"];
         if (string.IsNullOrEmpty(exponents))
         {
             throw new System.ApplicationException("Unable to receive encryption details: the received message is invalid"); // note - do not change the string: it should be event-cached
@@ -132,8 +132,8 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
         //возвращаем ИД сессии и ключ
         responseHeaders = new TransportHeaders
         {
-            ["GC_Protocol"] = webSessionId,
-            ["GC_Key"] = sEncSecretKey
+            ["X-Genuine-EncryptedKey"] = webSessionId,
+            ["X-Genuine-ServerPublicKey"] = sEncSecretKey
         };
         responseMsg = null;
         // An empty stream rather than null, so the transport always has a body to write for a key
@@ -145,7 +145,7 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     {
         var webSessionId = (string)requestHeaders["GC_SessionID"];
         var clientIP = ((IPAddress)requestHeaders[CommonTransportKeys.IPAddress])?.ToString() ?? "<local>";
-        var keySessionId = (string)requestHeaders["GC_Protocol"];
+        var keySessionId = (string)requestHeaders["X-Genuine-EncryptedKey"];
 
         // An unknown or missing key session id comes back as an empty string, which is the only
         // signal the check below relies on.
