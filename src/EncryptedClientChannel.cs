@@ -69,7 +69,7 @@ public class EncryptedClientChannel
         // create server provider chain
         var serverProvider = new BinaryServerFormatterSinkProvider
         {
-            TypeFilterLevel = TypeFilterLevel.Full
+            TypeFilterLevel = TypeFilterLevel.Low
         };
 
         // create client formatter chain
@@ -156,7 +156,7 @@ public class EncryptedClientChannel
         var clientProvider = new EncryptedClientChannelSinkProvider();
         var serverProvider = new BinaryServerFormatterSinkProvider
         {
-            TypeFilterLevel = TypeFilterLevel.Full
+            TypeFilterLevel = TypeFilterLevel.Low
         };
 
         // create client formatter chain

@@ -58,7 +58,7 @@ public class EncryptedServerChannel
         var serverProvider = new EncryptedServerChannelSinkProvider();
         var bformatter = new BinaryServerFormatterSinkProvider
         {
-            TypeFilterLevel = TypeFilterLevel.Full
+            TypeFilterLevel = TypeFilterLevel.Low
         };
         serverProvider.Next = bformatter;
 
@@ -107,7 +107,7 @@ public class EncryptedServerChannel
         var serverProvider = new EncryptedServerChannelSinkProvider();
         var bformatter = new BinaryServerFormatterSinkProvider
         {
-            TypeFilterLevel = TypeFilterLevel.Full
+            TypeFilterLevel = TypeFilterLevel.Low
         };
         serverProvider.Next = bformatter;
         // create client formatter chain
@@ -132,7 +132,7 @@ public class EncryptedServerChannel
         var serverProvider = new EncryptedServerChannelSinkProvider();
         var bformatter = new BinaryServerFormatterSinkProvider
         {
-            TypeFilterLevel = TypeFilterLevel.Full
+            TypeFilterLevel = TypeFilterLevel.Low
         };
         serverProvider.Next = bformatter;
         // create client formatter chain
