@@ -18,6 +18,7 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     private readonly IServerChannelSink nextSink;
     private readonly RandomNumberGenerator random;
     private readonly TimeSpan timeout;
+    private readonly TimeSpan keyLifetime;
     private readonly ReaderWriterLock keyStorageLock;
 
     /// <summary>
@@ -33,13 +34,16 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
         random = RandomNumberGenerator.Create();
         // Twenty seconds is the longest either key-table lock call will wait.
         timeout = new System.TimeSpan(0, 0, 20);
+        // A key unused for a day is dropped; its client negotiates a new one, as after a restart.
+        keyLifetime = TimeSpan.FromDays(1);
         this.keyStorageLock = new ReaderWriterLock();
         this.keyStorage = new Hashtable();
     }
     struct Entry
     {
-        public Entry(string k) { Key = k; }
+        public Entry(string k) { Key = k; LastUsed = DateTime.UtcNow; }
         public readonly string Key;
+        public readonly DateTime LastUsed;
     }
     void AddKey(string webSessionId, string key)
     {
@@ -48,6 +52,9 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
         keyStorageLock.AcquireWriterLock(timeout);
         try
         {
+            foreach (var id in new ArrayList(this.keyStorage.Keys))
+                if (DateTime.UtcNow - ((Entry)this.keyStorage[id]).LastUsed > keyLifetime)
+                    this.keyStorage.Remove(id);
             Entry usKey = new Entry(key);
             this.keyStorage[webSessionId] = usKey;
         }
@@ -59,18 +66,19 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     string GetKey(string webSessionId)
     {
         string encKey = string.Empty;
-        keyStorageLock.AcquireReaderLock(timeout);
+        keyStorageLock.AcquireWriterLock(timeout);
         try
         {
             if (this.keyStorage.Contains(webSessionId))
             {
                 Entry uk = (Entry)this.keyStorage[webSessionId];
                 encKey = uk.Key;
+                this.keyStorage[webSessionId] = new Entry(encKey);
             }
         }
         finally
         {
-            keyStorageLock.ReleaseReaderLock();
+            keyStorageLock.ReleaseWriterLock();
         }
         return encKey;
     }
