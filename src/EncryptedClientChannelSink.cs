@@ -18,7 +18,6 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
 
     private static readonly ILogger logger = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
 
-    private readonly byte[] transferBuffer = new byte[131072];
     private readonly EncryptionProvider clientEncryption = new EncryptionProvider();
 
     private readonly IClientChannelSink nextInChannel;
@@ -214,11 +213,12 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
 
     private MemoryStream ReadToEnd(Stream sourceStream)
     {
+        var transferBuffer = new byte[131072];
         var memstr = new MemoryStream();
         var readBytes = 0;
-        while ((readBytes = sourceStream.Read(this.transferBuffer, 0, this.transferBuffer.Length)) > 0)
+        while ((readBytes = sourceStream.Read(transferBuffer, 0, transferBuffer.Length)) > 0)
         {
-            memstr.Write(this.transferBuffer, 0, readBytes);
+            memstr.Write(transferBuffer, 0, readBytes);
         }
 
         sourceStream.Position = 0;
