@@ -209,6 +209,10 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
             logger.LogError(ex, Constants.Msg07);
             throw;
         }
+        finally
+        {
+            cspKey.Dispose();
+        }
     }
 
     private MemoryStream ReadToEnd(Stream sourceStream)
