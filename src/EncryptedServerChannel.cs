@@ -65,8 +65,8 @@ public class EncryptedServerChannel
         // create client formatter chain
         var clientProvider = new BinaryClientFormatterSinkProvider();
 
-        var clientChannel = new GenuineTcpChannel(properties, clientProvider, serverProvider);
-        ChannelServices.RegisterChannel(clientChannel, false);
+        var serverChannel = new GenuineTcpChannel(properties, clientProvider, serverProvider);
+        ChannelServices.RegisterChannel(serverChannel, false);
 
         logger.LogInformation("Encrypted Server Channel 등록 {Name}, {Port}", name, port);
     }
@@ -93,8 +93,8 @@ public class EncryptedServerChannel
         // create client formatter chain
         var clientProvider = new BinaryClientFormatterSinkProvider();
 
-        var clientChannel = new GenuineTcpChannel(properties, clientProvider, null);
-        ChannelServices.RegisterChannel(clientChannel, false);
+        var serverChannel = new GenuineTcpChannel(properties, clientProvider, null);
+        ChannelServices.RegisterChannel(serverChannel, false);
 
         logger.LogInformation("Encrypted Server Channel 등록 {Name}, {Port}", name, port);
     }
@@ -113,11 +113,11 @@ public class EncryptedServerChannel
         // create client formatter chain
         var clientProvider = new BinaryClientFormatterSinkProvider();
 
-        var clientChannel = new Belikov.GenuineChannels.GenuineHttp.GenuineHttpServerChannel(
+        var serverChannel = new Belikov.GenuineChannels.GenuineHttp.GenuineHttpServerChannel(
             properties,
             clientProvider,
             serverProvider);
-        ChannelServices.RegisterChannel(clientChannel, false);
+        ChannelServices.RegisterChannel(serverChannel, false);
 
         logger.LogInformation("Encrypted Server Channel 등록 encryptedHttpServerChannel");
     }
@@ -138,11 +138,11 @@ public class EncryptedServerChannel
         // create client formatter chain
         var clientProvider = new BinaryClientFormatterSinkProvider();
 
-        var clientChannel = new Belikov.GenuineChannels.GenuineXHttp.GenuineXHttpChannel(
+        var serverChannel = new Belikov.GenuineChannels.GenuineXHttp.GenuineXHttpChannel(
             properties,
             clientProvider,
             serverProvider);
-        ChannelServices.RegisterChannel(clientChannel, false);
+        ChannelServices.RegisterChannel(serverChannel, false);
 
         logger.LogInformation("Encrypted X Server Channel 등록 {Port}", port);
     }
