@@ -37,15 +37,14 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
     }
 
     // KEY 저장하기
-    private void SaveKeyData(string serverId, string clientKey, string serverSesssionKey)
+    private void SaveKeyData(string serverId, string clientKey, string serverSessionKey)
     {
         serverId = GetServerId(serverId);
 
         this.rwLock.AcquireWriterLock(this.timeout);
         try
         {
-            var clientKeyInfo = new SessionEntry(clientKey, serverSesssionKey);
-            this.keyHash[serverId] = clientKeyInfo;
+            this.keyHash[serverId] = new SessionEntry(clientKey, serverSessionKey);
         }
         finally
         {
@@ -53,10 +52,10 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
         }
     }
 
-    private void GetKeyData(string serverId, out string clientKey, out string serverSesssionKey)
+    private void GetKeyData(string serverId, out string clientKey, out string serverSessionKey)
     {
         clientKey = string.Empty;
-        serverSesssionKey = string.Empty;
+        serverSessionKey = string.Empty;
 
         this.rwLock.AcquireReaderLock(this.timeout);
         try
@@ -65,7 +64,7 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
             {
                 var clientKeyInfo = (SessionEntry)this.keyHash[serverId];
                 clientKey = clientKeyInfo.SessionId;
-                serverSesssionKey = clientKeyInfo.Key;
+                serverSessionKey = clientKeyInfo.Key;
             }
         }
         finally
@@ -192,8 +191,8 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
 
         try
         {
-            var resultStream = new MemoryStream();
-            this.nextInChannel.ProcessMessage(msg, requestHeaders, resultStream, out var replyHeaders, out _);
+            var requestStream = new MemoryStream();
+            this.nextInChannel.ProcessMessage(msg, requestHeaders, requestStream, out var replyHeaders, out _);
             clientKey = (string)replyHeaders["X-Genuine-EncryptedKey"];     // 서버에서 보낸 Handshake key
             var serverKey = (string)replyHeaders["X-Genuine-ServerPublicKey"];  // 클라이언트 공개키가 암호화된  서버 응답       
             serverSessionKey = RSAEncryptionService.Decrypt(serverKey, cspKey);         // 클라이이언트?서버 세션키
@@ -237,10 +236,10 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
         public readonly string SessionId;                       // clinet key
         public readonly string Key;                // server 에서 touch되서 온다.
 
-        public SessionEntry(string clientKey, string serverSesssionKey)
+        public SessionEntry(string clientKey, string serverSessionKey)
         {
             SessionId = clientKey;
-            Key = serverSesssionKey;
+            Key = serverSessionKey;
         }
     }
 }
