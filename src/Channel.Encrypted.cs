@@ -41,11 +41,11 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     }
     struct Entry
     {
-        public Entry(string k) { Key = k; LastUsed = DateTime.UtcNow; }
+        public Entry(string key) { Key = key; LastUsed = DateTime.UtcNow; }
         public readonly string Key;
         public readonly DateTime LastUsed;
     }
-    void AddKey(string webSessionId, string key)
+    void AddKey(string keySessionId, string key)
     {
         // Both lock calls wait at most the 20-second timeout and throw if it runs out, so a
         // stalled writer fails the request instead of blocking it forever.
@@ -55,25 +55,23 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
             foreach (var id in new ArrayList(this.keyStorage.Keys))
                 if (DateTime.UtcNow - ((Entry)this.keyStorage[id]).LastUsed > keyLifetime)
                     this.keyStorage.Remove(id);
-            Entry usKey = new Entry(key);
-            this.keyStorage[webSessionId] = usKey;
+            this.keyStorage[keySessionId] = new Entry(key);
         }
         finally
         {
             keyStorageLock.ReleaseWriterLock();
         }
     }
-    string GetKey(string webSessionId)
+    string GetKey(string keySessionId)
     {
         string encKey = string.Empty;
         keyStorageLock.AcquireWriterLock(timeout);
         try
         {
-            if (this.keyStorage.Contains(webSessionId))
+            if (this.keyStorage.Contains(keySessionId))
             {
-                Entry uk = (Entry)this.keyStorage[webSessionId];
-                encKey = uk.Key;
-                this.keyStorage[webSessionId] = new Entry(encKey);
+                encKey = ((Entry)this.keyStorage[keySessionId]).Key;
+                this.keyStorage[keySessionId] = new Entry(encKey);
             }
         }
         finally
@@ -117,30 +115,30 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     ServerProcessing GetKeyRequestProcessing(ITransportHeaders requestHeaders, out IMessage responseMsg, out ITransportHeaders responseHeaders, out Stream responseStream)
     {
         var clientIP = ((IPAddress)requestHeaders[CommonTransportKeys.IPAddress])?.ToString() ?? "<local>";
-        var exponents = (string)requestHeaders["X-Genuine-ClientPublicKey"];
-        if (string.IsNullOrEmpty(exponents))
+        var clientPublicKey = (string)requestHeaders["X-Genuine-ClientPublicKey"];
+        if (string.IsNullOrEmpty(clientPublicKey))
         {
             throw new System.ApplicationException("Unable to receive encryption details: the received message is invalid"); // note - do not change the string: it should be event-cached
         }
         // A fresh GUID per key request means each key exchange gets its own entry; repeated
         // requests add entries and never replace one.
-        string webSessionId = Guid.NewGuid().ToString();
+        string keySessionId = Guid.NewGuid().ToString();
 
         //генерим ключ
-        string sEncKey = GetKey();
+        string sEncKey = GenerateKey();
         //шифруем его открытым ключем
-        string sEncSecretKey = RSAEncryptionService.Encrypt(sEncKey, exponents);
+        string sEncSecretKey = RSAEncryptionService.Encrypt(sEncKey, clientPublicKey);
 
-        // Stored only after RSA encryption succeeds, so a bad public exponent string leaves no
+        // Stored only after RSA encryption succeeds, so a bad client public key leaves no
         // orphan key behind.
-        AddKey(webSessionId, sEncKey);
+        AddKey(keySessionId, sEncKey);
 
-        logger.LogInformation("GetKey was called. sessionId: {SessionId}, clientIp: {ClientIp}", webSessionId, clientIP);
+        logger.LogInformation("GetKey was called. sessionId: {SessionId}, clientIp: {ClientIp}", keySessionId, clientIP);
 
         //возвращаем ИД сессии и ключ
         responseHeaders = new TransportHeaders
         {
-            ["X-Genuine-EncryptedKey"] = webSessionId,
+            ["X-Genuine-EncryptedKey"] = keySessionId,
             ["X-Genuine-ServerPublicKey"] = sEncSecretKey
         };
         responseMsg = null;
@@ -190,7 +188,7 @@ public class EncryptedServerChannelSink : BaseChannelSinkWithProperties, IServer
     /// 32 random bytes become a 44-character Base64 string, since 32 bytes make 10 full 3-byte
     /// groups plus 2 bytes padded to one more 4-character group.
     /// </summary>
-    string GetKey() //генератор ключей
+    string GenerateKey() //генератор ключей
     {
         //ключ состоит из 32 байт
         var buffer = new byte[32];
