@@ -216,13 +216,8 @@ public class EncryptedClientChannelSink : BaseChannelSinkWithProperties, IClient
 
     private MemoryStream ReadToEnd(Stream sourceStream)
     {
-        var transferBuffer = new byte[131072];
         var memstr = new MemoryStream();
-        var readBytes = 0;
-        while ((readBytes = sourceStream.Read(transferBuffer, 0, transferBuffer.Length)) > 0)
-        {
-            memstr.Write(transferBuffer, 0, readBytes);
-        }
+        sourceStream.CopyTo(memstr);
 
         sourceStream.Position = 0;
         memstr.Position = 0;
